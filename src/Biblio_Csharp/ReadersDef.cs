@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Reflection;
-using db = EvvoRix.DB;
+using db = EvvoRix.db;
 using tt = EvvoRix.tt;
 using QRow = EvvoRix.QRow;
 

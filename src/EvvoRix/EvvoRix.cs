@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using MsmDbLib;
 
 namespace EvvoRix {
   public static class EvvoRix {

@@ -1,4 +1,3 @@
-using MsmDbLib;
 
 namespace EvvoRix {
 

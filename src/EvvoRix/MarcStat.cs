@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 
-using MsmDbLib;
 
 namespace EvvoRix {
   public class MarcStat {

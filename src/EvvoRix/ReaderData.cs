@@ -121,7 +121,7 @@ namespace EvvoRix
 
     }
 
-    public class ReaderColumns
+    public class ReaderDataColumns
     {
         public string RDR_ID { get; set; }
         public string CODE { get; set; }

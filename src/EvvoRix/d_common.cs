@@ -382,7 +382,7 @@ namespace EvvoRix
             if(!this[i+1].bBind) return null; // необходимо связывание скобок и условий
             biq.qq1.AddRange(GetRange(1,i-1));
             biq.bind = this[i+1].bind;
-            biq.qq2.AddRange(GetRange(i+1,Count-i-1));
+            biq.qq2.AddRange(GetRange(i+2,Count-i-2));
             return biq;
           }
         }

@@ -916,7 +916,7 @@ namespace EvvoRix
                     sb.Append(s);
                     if (MarcTag.IsControlTag(s, false))
                     {
-                        sb.Append("\u001F").Append("  0");
+                        sb.Append("  \u001F0");
                     }
                     sb.Append(marcDoc.Substring(offset + k + 1, len - 1));
                     i += 12;

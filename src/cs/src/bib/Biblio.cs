@@ -81,7 +81,7 @@ namespace EvvoRix
    Init(full, bold, bh, bt, br);
    // Библиография в RUSMARC формате для
    // 423 поля
-   if ( EvvoRix.mf.RUSMARC && docType == "m" && !Rec.GetTag("423").IsEmpty() )
+   if ( mf.RUSMARC && docType == "m" && !Rec.GetTag("423").IsEmpty() )
     return GetBiblio423(true);
    else
    // Многоуровневая библиографическая запись
@@ -254,7 +254,7 @@ namespace EvvoRix
    }
 
    if (string.IsNullOrEmpty(s1)) return s1;
-   if ( EvvoRix.mf.RUSMARC )
+   if ( mf.RUSMARC )
    {
     string sfam = mt.GetSubTag('b');
     string sfull = mt.GetSubTag('g');
@@ -267,7 +267,7 @@ namespace EvvoRix
     else
     if (!string.IsNullOrEmpty(sfull)) sInitials = sfull;
     if (!string.IsNullOrEmpty(sInitials)) s1 += " " + sInitials;
-    if (EvvoRix.mf.RUSMARC && mt.Code == "600")
+    if (mf.RUSMARC && mt.Code == "600")
      s1 = tt.Append( s1, mt.GetSubTag('f'), " " );
    }
    else
@@ -322,7 +322,7 @@ namespace EvvoRix
     // Генерация заголовка для авторефератов,
     // научных отчетов и нормативных документов
     string sSimTitle = "";
-    if (EvvoRix.mf.RUSMARC)
+    if (mf.RUSMARC)
     { if (docType == "p")
       { bool bFlag = !string.IsNullOrEmpty(Rec.GetSubTag("039a"));
         bool first = false;
@@ -390,7 +390,7 @@ namespace EvvoRix
   // bTitle - включать ли основное заглавие в конце записи
   public string GetBiblio423(bool bTitle = true)
   { string s = "";
-    if (EvvoRix.mf.RUSMARC)
+    if (mf.RUSMARC)
     { if (bTitle) s = GetTitle();
       s = tt.MT(s, OblZaglAndSvedObOtv(), br + sp3);
       List<MarcTag> lst = Rec.GetTags("423");
@@ -418,7 +418,7 @@ namespace EvvoRix
   { string res1 = "";
     string res2 = "";
     MarcRecord recHighDoc = new MarcRecord();
-    if (EvvoRix.mf.RUSMARC)
+    if (mf.RUSMARC)
     { // Если задано поле 463 вместо 461, берется многотомное издание из 463
       MarcTag mt = Rec.GetTag("463");
       if (!mt.IsEmpty())
@@ -476,7 +476,7 @@ namespace EvvoRix
   // Для части периодического (сериального) издания
   public string GetMultiLevelBiblioForPeriodicals()
   { string result = "";
-    if (EvvoRix.mf.RUSMARC)
+    if (mf.RUSMARC)
     { string bibInfo = "";
       string fullTitle;
       // Формируем библиографическое описание часть издания
@@ -569,15 +569,15 @@ namespace EvvoRix
     s = Rec.GetSubTags(mf.URT("256a","230a"), ";");
     if (tt.IsOn(s)) return s;
     if (Rec.RecType == "c" || Rec.RecType == "d"
-       || EvvoRix.mf.MARC21 && Rec.RecType == "g" 
-       || EvvoRix.mf.MARC21 && Rec.RecType == "i" 
-       || EvvoRix.mf.MARC21 && Rec.RecType == "j" 
+       || mf.MARC21 && Rec.RecType == "g" 
+       || mf.MARC21 && Rec.RecType == "i" 
+       || mf.MARC21 && Rec.RecType == "j" 
        )
     { s = Rec.GetSubTags(mf.URT("254a", "208ad"), mf.URT(";","="));
       return s.Replace("==","=");
     }
     if (docType == "p" || docType == "d")
-    { if (EvvoRix.mf.RUSMARC)
+    { if (mf.RUSMARC)
       { s = Rec.GetSubTags("239a", s_semc);
         if (string.IsNullOrEmpty(s)) s = Rec.GetSubTags("229a", s_semc);
       }
@@ -748,7 +748,7 @@ namespace EvvoRix
     l2 = new List<string>();
     List<string> lst = new List<string>();
     Pr = "";
-    if (EvvoRix.mf.MARC21)
+    if (mf.MARC21)
     { // ISBN
       List<MarcTag> tags = Rec.GetTags("020");
       foreach (MarcTag t in tags)
@@ -794,7 +794,7 @@ namespace EvvoRix
     lst.Clear();
     // ISSN
     Pr = "";
-    if (EvvoRix.mf.MARC21)
+    if (mf.MARC21)
     { List<MarcTag> tags = Rec.GetTags("010");
       foreach (MarcTag t in tags)
       { List<string> y_l = t.GetSubTags("y");
@@ -850,7 +850,7 @@ namespace EvvoRix
     }
     s = tt.MT(s, Pr, msep);
     string Pr2 = "";
-    if (EvvoRix.mf.MARC21)
+    if (mf.MARC21)
     { List<MarcTag> tags = Rec.GetTags("010");
       foreach (MarcTag t in tags)
       { string a = t.GetSubTag('a');
@@ -867,7 +867,7 @@ namespace EvvoRix
       }
     }
     s = tt.MT(s, Pr2, msep);
-    if (EvvoRix.mf.MARC21)
+    if (mf.MARC21)
     { string prev = s; s = "";
       List<MarcTag> tags = Rec.GetTags("024");
       foreach (MarcTag t in tags)
@@ -907,7 +907,7 @@ namespace EvvoRix
       }
       s = tt.MT(prev, s, msep);
     }
-    if (EvvoRix.mf.RUSMARC)
+    if (mf.RUSMARC)
     { string prev = s; s = "";
       List<MarcTag> tags = Rec.GetTags("013");
       foreach (MarcTag t in tags)
@@ -927,7 +927,7 @@ namespace EvvoRix
       }
       s = tt.MT(prev, s, msep);
     }
-    if (EvvoRix.mf.MARC21)
+    if (mf.MARC21)
     { string prev = s; s = "";
       List<MarcTag> tags = Rec.GetTags("013");
       foreach (MarcTag t in tags)
@@ -949,7 +949,7 @@ namespace EvvoRix
       }
       s = tt.MT(prev, s, msep);
     }
-    if (EvvoRix.mf.RUSMARC)
+    if (mf.RUSMARC)
     { string prev = s; s = "";
       List<MarcTag> tags = Rec.GetTags("013");
       foreach (MarcTag t in tags)
@@ -971,7 +971,7 @@ namespace EvvoRix
       }
       s = tt.MT(prev, s, msep);
     }
-    if (EvvoRix.mf.RUSMARC)
+    if (mf.RUSMARC)
     { string prev = s; s = "";
       List<MarcTag> tags = Rec.GetTags("013");
       foreach (MarcTag t in tags)
@@ -1004,7 +1004,7 @@ namespace EvvoRix
   // Получение родительской библиографической записи
   public MarcRecord GetHighDoc(string tag="461")
   {
-   if (EvvoRix.mf.RUSMARC)
+   if (mf.RUSMARC)
    { MarcTag mt = Rec.GetTag(tag);
      if ( !mt.IsEmpty() )
      { MarcRecord res = mt.LinkTagToRec();
@@ -1027,7 +1027,7 @@ namespace EvvoRix
   public string GetCompressedBiblio()
   { string res = "";
     string s = "";
-    if (EvvoRix.mf.RUSMARC)
+    if (mf.RUSMARC)
     { List<string> ass = Rec.GetAllLinkedSubTags("461200v");
       if ( ass.Count > 0 ) s = ass[0]; 
       if ( tt.IsEmpty(s) ) s = Rec.GetSubTag("200v");
@@ -1045,7 +1045,7 @@ namespace EvvoRix
     }
     if (!tt.IsEmpty(s)) s = s + " : ";
     res += s;
-    if (EvvoRix.mf.RUSMARC && !Rec.GetTag("423").IsEmpty())
+    if (mf.RUSMARC && !Rec.GetTag("423").IsEmpty())
     { bool f = bold;
       bold = false;
       res += GetBiblio423(false);
@@ -1196,7 +1196,7 @@ namespace EvvoRix
 
   public string GetNormTehnPart()
   { string res = "";
-    if (EvvoRix.mf.MARC21) return res;
+    if (mf.MARC21) return res;
     if (IsDocType("p") )
     { bool bFlag = !tt.IsEmpty(Rec.GetSubTag("039a"));
       bool first = false;
@@ -1263,7 +1263,7 @@ namespace EvvoRix
     }
     if (aAuth.Count != 0) return;
     // затем выбираем n10 и n11.
-    if (EvvoRix.mf.RUSMARC) lst = Rec.GetTags("710 711");
+    if (mf.RUSMARC) lst = Rec.GetTags("710 711");
     else { lst = Rec.GetTags("110 710"); if ( lst.Count == 0 ) lst = Rec.GetTags("111 711"); }
     int j = 0;
     foreach (MarcTag mtt in lst)
@@ -1274,7 +1274,7 @@ namespace EvvoRix
         s = mtt.GetSubTag('b');
         if (!tt.IsEmpty(s)) ss += f ? ". " + s : ", " + s;
 
-       if (EvvoRix.mf.RUSMARC && mtt.Code == "710")
+       if (mf.RUSMARC && mtt.Code == "710")
        { s = mtt.GetSubTag('h');
          if (tt.IsOn(s))
 	       ss += ". " + s;
@@ -1295,7 +1295,7 @@ namespace EvvoRix
         }
     }
     // если не нашли 710 и 111 (MARC21), тогда выбираем 130
-    if (EvvoRix.mf.MARC21)
+    if (mf.MARC21)
     { string s = Rec.GetSubTag("130a");
       // если поле 130 есть вместо 1XX
       if ( !tt.IsEmpty(s)
@@ -1374,7 +1374,7 @@ namespace EvvoRix
   // Формат обложки 3 (идентификация документа)
   public string OblIdentifDocument()
   { string s = "";
-    if (EvvoRix.mf.MARC21)
+    if (mf.MARC21)
     { List<MarcTag> lst = Rec.GetTags("773");
       foreach (MarcTag mt in lst)
       { string s1 = mt.GetSubTag('a');
@@ -1520,7 +1520,7 @@ namespace EvvoRix
   // Выбирает страницы
   public string GetPages()
   { string s = "";
-    if (EvvoRix.mf.RUSMARC)
+    if (mf.RUSMARC)
     { List<string> ss_l = Rec.GetAllLinkedSubTags("463200v");
       if (ss_l.Count > 0)
         s = ss_l[0];
@@ -1535,18 +1535,18 @@ namespace EvvoRix
   public string GetComma( MarcTag mt )
   {
    if ( !PutCommaAfterFamily ) return "";
-   string c = EvvoRix.mf.RUSMARC? mt.Ind2 : mt.Ind1;
+   string c = mf.RUSMARC? mt.Ind2 : mt.Ind1;
    if ( c != Biblio._T("1") ) return "";
    if ( mt.GetSubTag("a").IndexOf(',') > 0 ) return "";
-   if ( EvvoRix.mf.RUSMARC && mt.GetSubTags("bg").Count() == 0 ) return "";
-   if ( EvvoRix.mf.MARC21 && tt.IsOff(tt.Div2(mt.GetSubTag('a')," ")) ) return "";
+   if ( mf.RUSMARC && mt.GetSubTags("bg").Count() == 0 ) return "";
+   if ( mf.MARC21 && tt.IsOff(tt.Div2(mt.GetSubTag('a')," ")) ) return "";
    return ",";
   }
 
   public string PutAuthorComma(string val, MarcTag mt)
   {
    if ( !PutCommaAfterFamily ) return val;
-   string c = EvvoRix.mf.RUSMARC? mt.Ind2 : mt.Ind1;
+   string c = mf.RUSMARC? mt.Ind2 : mt.Ind1;
    if ( c != Biblio._T("1") ) return val;
    if ( val.IndexOf(',') > 0 ) return val;
    KeyValue kv = tt.Div(val, " ", false, false);
@@ -1558,7 +1558,7 @@ namespace EvvoRix
   // возвращает рецензию на произведение 470 (RUSMARC)
   public string BookReview()
   { string res = "";
-    if ( EvvoRix.mf.RUSMARC && !Rec.GetTag("470").IsEmpty() )
+    if ( mf.RUSMARC && !Rec.GetTag("470").IsEmpty() )
     {
      MarcRecord rec = Rec.LinkTagToRec("470");
      res = "Рец. на кн.: " + rec.GetBiblio(true, false, false);

@@ -219,7 +219,7 @@ namespace EvvoRix
 			}
 			else if (tn == "datetime") { rez = ((DateTime)ob1).CompareTo((DateTime)ob2); }
 
-			return rez;
+			return SortAsc ? rez : -rez;
 		}
 
 		// ищет строку, содержащую элемент с заданным ключом name(из добавления new) и с заданным значением val

@@ -1041,7 +1041,7 @@ namespace EvvoRix {
       }
       RecTo.SetSubTag("100a", new string(srCd));
     }
-    private void Us2Rus024(MarcTag mt) {
+    public void Us2Rus024(MarcTag mt) {
       string sf = "acdz";
       string sfTo = "adbz";
       char c = mt.Ind1[0];
@@ -1134,7 +1134,7 @@ namespace EvvoRix {
         RecTo.SetSubTag("245b", s);
       }
     }
-    private void Rus2Us600(MarcTag mt) {
+    public void Rus2Us600(MarcTag mt) {
       string sg = mt.GetSubTag('g');
       if (tt.IsEmpty(sg)) {
         GlueSubTags(mt, "ab", 'a', " ");

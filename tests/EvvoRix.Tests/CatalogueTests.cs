@@ -52,10 +52,9 @@ namespace EvvoRix.Tests
 		[Fact]
 		public void IndexTablesFindLinkedRecords()
 		{
-			var set = new MarcRecord(Offline.Rec("001  $0set-1", "200 1$aСобрание сочинений"));
-			set.BibLevel = "v";
+			var set = new MarcRecord(Offline.Rec("001  $0set-1", "2001 $aСобрание сочинений$fЛ. Н. Толстой", "210  $aМосква$d1990", "901  $tv"));
 			set.SaveRec();
-			var volume = new MarcRecord(Offline.Rec("001  $0vol-1", "200 1$aТом первый", "901  $tn$wset-1"));
+			var volume = new MarcRecord(Offline.Rec("001  $0vol-1", "2001 $aТом первый$v1", "210  $d1990", "901  $tn$wset-1"));
 			volume.SaveRec();
 			// rows the product's indexer would write
 			int term = conn.Insert("INSERT INTO IDX0010 (TERM) VALUES (N'set-1')");
@@ -69,6 +68,7 @@ namespace EvvoRix.Tests
 			Assert.Empty(EvvoRix.GetDocIdsBySubtag("999a", "set-1"));
 			Assert.Equal(set.DocId, volume.GetHighDoc().DocId);
 			Assert.Equal("Том первый", set.GetLowDocs().Single().GetSubTag("200a"));
+			Assert.Equal("   <b>Собрание сочинений</b> / Л. Н. Толстой. - Москва, 1990.<br>   1 : Том первый. - 1990.", set.GetBiblio());
 		}
 	}
 }

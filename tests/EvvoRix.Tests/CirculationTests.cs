@@ -158,6 +158,9 @@ namespace EvvoRix.Tests
 			Assert.True(BPDef.IsSiglaInBP(hall, idp));
 			Assert.False(BPDef.IsSiglaInBP(hall, idp + 1));
 			Assert.Equal("Хранилище", BPDef.SiglasToString(idp, docId));
+			conn.Exec(string.Format("UPDATE INV SET SHELF=N'84(2)1' WHERE INV_ID={0}", invId));
+			Assert.Equal(new[] { "84(2)1" }, MarcRecord.Load(docId).GetShelfCodesByBP(idp));
+			Assert.Empty(MarcRecord.Load(docId).GetShelfCodesByBP(idp + 100));
 
 			var sigla = new SiglaDef();
 			Assert.True(sigla.Load(store));

@@ -109,7 +109,7 @@ namespace EvvoRix
 
 				if (dFiles.ContainsKey(fileName)) return dFiles[fileName];
 
-				var s1=string.Format("{0}ini\\{1}.ini", AppDomain.CurrentDomain.BaseDirectory, fileName);
+				var s1=Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ini", fileName + ".ini");
 				if (!File.Exists(s1)) return null;
 				var LinesFile=File.ReadAllLines(s1);
 				if(LinesFile.Length==0) return null;

@@ -229,7 +229,7 @@ namespace EvvoRix {
               TagParam = qConverter.FindRow("tag", "700").AsString("tdata");
               Us2Rus700(mt, recTo);
             }
-            RecFrom.DeleteTags("700a");
+            RecFrom.DeleteTags("700");
           }
           // Заглавные данные
           string s773t = mt773.GetSubTag('t');
@@ -454,7 +454,7 @@ namespace EvvoRix {
       string tf = mt.GetSubTag("0");
       if (tf.Length < 40) return;
       //RUSMARC - 008
-      string code = tt.ToInt(tf.Substring(0, 2), 0) >= 30 ? "20" : "19"; // устарело
+      string code = tt.ToInt(tf.Substring(0, 2), 0) >= 30 ? "19" : "20"; // устарело
       char[] old = tf.ToCharArray();
       MarcTag mt1 = new MarcTag("100");
 
@@ -884,7 +884,7 @@ namespace EvvoRix {
       }
       string sLang = mtLang.GetSubTag('a');
       if (!tt.IsEmpty(sLang)) {
-        TagParam.Replace("aa", ""); // Если в 101 что-то есть - aa не добавляется
+        TagParam = TagParam.Replace("aa", ""); // Если в 101 что-то есть - aa не добавляется
       }
       RecTo.DeleteTag("101");
       TransferTag(mt, mtLang);
@@ -1100,7 +1100,7 @@ namespace EvvoRix {
       }
       string sVal = sb.ToString();
       if (tt.IsOn(sVal)) {
-        mtRes.Add(sList[3], sVal);
+        mtRes.Add(sTo[3], sVal);
         return mtRes;
       }
       return mtRes;

@@ -231,7 +231,7 @@ namespace EvvoRix
             var lCols = new List<string>();
             var lValues = new List<string>();
             Type myType = typeof(ReaderColumns);
-            PropertyInfo[] props = myType.GetProperties();
+            PropertyInfo[] props = myType.GetProperties(BindingFlags.Public | BindingFlags.Instance);
             foreach (var p in props)
             {
                 object val = p.GetValue(this, null);
@@ -254,7 +254,7 @@ namespace EvvoRix
         {
             var lCols = new List<string>();
             Type myType = typeof(ReaderColumns);
-            PropertyInfo[] props = myType.GetProperties();
+            PropertyInfo[] props = myType.GetProperties(BindingFlags.Public | BindingFlags.Instance);
             foreach (var p in props)
             {
                 object val = p.GetValue(this, null);

@@ -59,7 +59,7 @@ namespace EvvoRix
 			if (docID>0) docsql = string.Format("ID = ANY(SELECT SIGLA_ID FROM INV WHERE DOC_ID={0})", docID);
 			string part = tt.MT(bpsql, docsql, " AND ");
 			sql = tt.MT(sql, part," WHERE ");
-			return db.conn.GetString(sql);
+			return tt.ToStr(db.conn.GetStringList(sql), ", ");
 		}
 
 		public static string GetName(int idp)

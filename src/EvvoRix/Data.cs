@@ -345,7 +345,7 @@ namespace EvvoRix
 		public void SetType(string key, string stype)
 		{
 			if (IsEmpty()) return;
-			SetType(FindIndex(x => tt.Comp(x[0].Key, key) == 0), stype);
+			SetType(this[0].FindIndex(x => tt.Comp(x.Key, key) == 0), stype);
 		}
 		public void SetType(int index, string stype)
 		{

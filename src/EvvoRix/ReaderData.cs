@@ -59,6 +59,7 @@ namespace EvvoRix
         {
             AddRange(qr);
             if (tt.IsOff(RdrId)) return;
+            if (tt.IsOff(Name) && GetReaderName != null) Name = GetReaderName(RdrId);
 
             ReaderCode code = SysApi.GetReaderCode(this["CODE"]);
             Code = code != null ? code : new ReaderCode();

@@ -17,6 +17,7 @@ namespace EvvoRix
 		static RusCurrency()
 		{
 			Register("RUR", true, "рубль", "рубля", "рублей", "копейка", "копейки", "копеек");
+			System.Configuration.ConfigurationManager.GetSection("currency-names");
 		}
 
 		public static void Register(string code, bool male, string seniorOne, string seniorTwo, string seniorFive,

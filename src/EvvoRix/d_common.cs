@@ -214,15 +214,16 @@ namespace EvvoRix
     }
 
     public static string[] sqlOp = {"= &val", "> &val", ">= &val", "< &val", "<= &val", "<> &val",
-      "LIKE N'&strval%'", "LIKE N'%&strval", "LIKE N'%&strval%'",
+      "LIKE N'&strval%'", "LIKE N'%&strval'", "LIKE N'%&strval%'",
       "IS NOT NULL", "IS NULL", 
-      "NOT LIKE N'&strval%'", "NOT LIKE N'%&strval", "NOT LIKE N'%&strval%'"
+      "NOT LIKE N'&strval%'", "NOT LIKE N'%&strval'", "NOT LIKE N'%&strval%'"
     };
     public static string[] sqlBind  = { "", "(", ")", "AND", "OR", "AND NOT"}; 
 
     public string strVal {
       get {
-        if(Val is DateTime) return tt.ToStr(((DateTime)Val).ToOADate(),false,true);
+        if(Val == null) return "";
+        else if(Val is DateTime) return tt.ToStr(((DateTime)Val).ToOADate(),false,true);
         else if(Val is int) return tt.ToSql((int)Val);
         else if(Val is double) return tt.ToStr((double)Val,false,true);
         else return tt.ToSql(Val.ToString(),false,true);
@@ -238,7 +239,7 @@ namespace EvvoRix
     }
 
     public string sqlVal {
-      get { return Val is string? tt.ToSql(strVal, true, true) : strVal; }
+      get { return Val is string? tt.ToSql((string)Val, true, true) : strVal; }
     }
 
     public QCond(string name, object val, qop op = qop.eq) : this (name, op, val)
@@ -292,7 +293,7 @@ namespace EvvoRix
 
     public string SqlCond(string pref = "")
     {
-      if(Val == null && bind == qbind.none) return "";
+      if(Val == null && bind == qbind.none && sqlOp[(int)Oper].IndexOf('&') >= 0) return "";
       if(!string.IsNullOrEmpty(Table)) pref = Table + ".";
       if(bCond) return string.Format("{0}{1} {2}", pref, Name, sqlOp[(int)Oper].Replace("&val", sqlVal).Replace("&strval", strVal));
       return string.Format(" {0} ", sqlBind[(int)bind]);

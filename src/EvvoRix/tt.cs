@@ -56,7 +56,7 @@ namespace EvvoRix
 
 		//_________ списки ___________________
 
-		public static List<string> ToList(this string s, string seps, bool trim = false, bool dropEmpty = true)
+		public static List<string> ToList(this string s, string seps, bool dropEmpty = true, bool trim = false)
 		{
 			return Norm(s == null ? new string[0] : s.Split(seps.ToCharArray()), trim, dropEmpty);
 		}

@@ -667,7 +667,7 @@ namespace EvvoRix
                 {
                     if (v.Code == "1")
                     {
-                        ok = v.Val == h2;
+                        ok = v.Val.StartsWith(h2);
                     }
                     else if (ok && v.Code == h3)
                     {

@@ -31,6 +31,8 @@ namespace EvvoRix.Tests
 			Assert.Equal("WHERE ( NAME LIKE N'Ив%' OR NAME NOT LIKE N'%ов%' ) AND YEAR >= 2020", Flat(q.SqlCond("WHERE")));
 			Assert.Equal("ORDER BY NAME asc, YEAR desc", q.AppendOrderBy("NAME").AppendOrderBy("YEAR", qdir.desc).sqlOrderBy());
 			Assert.Equal("d.TITLE = N'Мир'", new QCond("TITLE", "eq", "Мир").SetTable("d").SqlCond());
+			Assert.Equal("NAME = N'O''Brien' AND NOTES IS NULL AND NAME LIKE N'%ита'",
+				Flat(QQuery.Set("NAME", "O'Brien").Append("NOTES", qop.isnull, null).Append("NAME", "ита", qop.end).SqlCond()));
 			Assert.Throws<System.Exception>(() => QCond.GetOper("between"));
 		}
 

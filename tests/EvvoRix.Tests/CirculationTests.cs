@@ -95,7 +95,9 @@ namespace EvvoRix.Tests
 			conn.Exec("INSERT INTO RDRCODE (NAME, MAXHAND, MAXORDER, DEBT) VALUES (N'STUDENT', 5, 2, 1)");
 			int idp = Point("ПК-читатели");
 			Assert.True(new ReaderDef { RDR_ID = "R-100", CODE = "STUDENT", NAME = "Петров П. П.", RFID = "RF-100" }.Insert());
+			ReaderColumns.GetRdrDefColumnVal = col => "";
 			Assert.True(new ReaderDef { RDR_ID = "R-101", CODE = "STUDENT" }.Insert());
+			ReaderColumns.GetRdrDefColumnVal = null;
 			conn.Exec(string.Format("INSERT INTO RDRBP (RDR_ID, IDP) VALUES (N'R-100', {0})", idp));
 			conn.Exec(string.Format("INSERT INTO BOOKSTATES (RDR_ID, DOC_ID, STATE, IDP, CHSDATE, RETDATE) VALUES (N'R-100', 1, 4, {0}, 46000, {1})", idp, DateTime.Today.AddDays(-3).ToOADate()));
 			conn.Exec(string.Format("INSERT INTO BOOKSTATES (RDR_ID, DOC_ID, STATE, IDP, CHSDATE, RETDATE) VALUES (N'R-100', 2, 4, {0}, 46000, {1})", idp, DateTime.Today.AddDays(10).ToOADate()));
@@ -133,6 +135,9 @@ namespace EvvoRix.Tests
 			var data = new ReaderData("R-100");
 			Assert.Equal(("Петров Петр", 5, true, 1, 2, true), (data.Name, data.Code.MaxHand, data.Debtor, data.DebtCount, data.HandCount, data.DenyOrder));
 			Assert.False(new ReaderData("NO-SUCH").IsOn());
+			ReaderData.GetReaderName = id => "Имя " + id;
+			Assert.Equal("Имя R-101", new ReaderData("R-101").Name);
+			ReaderData.GetReaderName = null;
 			Assert.Equal(2, RdrCodeDef.LoadByRdrId("R-101").MAXORDER);
 			Assert.Equal(30, RdrCodeDef.Load(999).MAXHAND);
 		}
@@ -157,7 +162,7 @@ namespace EvvoRix.Tests
 			Assert.Equal(0, new BPDef(999).IDP);
 			Assert.True(BPDef.IsSiglaInBP(hall, idp));
 			Assert.False(BPDef.IsSiglaInBP(hall, idp + 1));
-			Assert.Equal("Хранилище", BPDef.SiglasToString(idp, docId));
+			Assert.Equal("Хранилище, Абонемент", BPDef.SiglasToString(idp, docId));
 			conn.Exec(string.Format("UPDATE INV SET SHELF=N'84(2)1' WHERE INV_ID={0}", invId));
 			Assert.Equal(new[] { "84(2)1" }, MarcRecord.Load(docId).GetShelfCodesByBP(idp));
 			Assert.Empty(MarcRecord.Load(docId).GetShelfCodesByBP(idp + 100));

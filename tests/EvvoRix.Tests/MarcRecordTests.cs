@@ -18,6 +18,7 @@ namespace EvvoRix.Tests
 			var rec = new MarcRecord(Item.Replace("$", MarcRecord.spSubtag));
 			Assert.Equal(Item.Replace("$", MarcRecord.spSubtag), rec.Unparse());
 			Assert.Equal(new[] { "Собрание сочинений" }, rec.GetAllLinkedSubTags("461200a"));
+			Assert.Equal("Т. 1", rec.GetAllLinkedMarcSubTags("461200v").Single().Val);
 			Assert.Equal("ru-set", rec.LinkTagToRec("461").GetSubTag("0010"));
 			Assert.Equal("Т. 1", rec.GetSubTagEx("461200v"));
 
@@ -28,7 +29,7 @@ namespace EvvoRix.Tests
 			rec.DeleteTag("700");
 			rec.RenameTag("701", "702");
 			Assert.Equal("Л. Н. Толстой", rec.GetSubTag("200f"));
-			Assert.Equal(new[] { "история", "эпопея" }, rec.GetAllSubTags("610a"));
+			Assert.Equal(new[] { "Война и мир", "история", "эпопея" }, rec.GetAllSubTags("200a, 610a"));
 			Assert.Equal("Иванов", rec.GetSubTag("702a"));
 			Assert.True(rec.GetTag("700").IsNull());
 			Assert.Equal("200 1\u001FaВойна и мир", rec.Filter("200a 001").GetTag("200").Unparse());

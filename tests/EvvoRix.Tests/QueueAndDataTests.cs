@@ -76,6 +76,10 @@ namespace EvvoRix.Tests
 			Assert.True(qd.FindRow("N", 11).IsEmpty());
 			Assert.Equal(12, qd.iSum("N"));
 			Assert.Equal("12.50", qd.FindRow("NAME", "вера").AsText("PRICE"));
+			var rooms = new QData();
+			rooms.Append("ROOM", "читальный зал").Add("FLOOR", "3");
+			rooms.SetType("floor", "int");
+			Assert.IsType<int>(rooms[0].AsObject("FLOOR"));
 
 			var extra = new QData();
 			extra.Append("NAME", "Анна").Add("CITY", "Тверь");

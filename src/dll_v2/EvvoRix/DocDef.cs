@@ -335,7 +335,7 @@ namespace EvvoRix
                 {
                     strOp = string.Format("<span class='hreftab' id='SelectBook_{0}'>Отобрать</span>", nFields[4]);
                 }
-                else strOp = "$nbsp;";
+                else strOp = "&nbsp;";
                 sb.Append(string.Format("<td>{0}</td>", strOp));
 
                 sb.Append("</tr>");

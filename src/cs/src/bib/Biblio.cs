@@ -698,7 +698,7 @@ namespace EvvoRix
   // обложка 2 (для книги)
   public string OblPrim()
   { string aPrimf = tt.GetProp("BiblioParams.AreaOfNotes", "", -1);
-    if (tt.IsOff(aPrimf)) aPrimf = tt.GetProp("BiblioParams.AreaOfNotes" + mf.URT(".marc21", "rusmarc"), "", -1);
+    if (tt.IsOff(aPrimf)) aPrimf = tt.GetProp("BiblioParams.AreaOfNotes" + mf.URT(".marc21", ".rusmarc"), "", -1);
     if ( tt.IsOff(aPrimf) ) aPrimf = mf.URT("501a,502a,504a,506a,507a,508a,510a,511a,513a,514a,515a,516a,518a,521a,522a,524a,525a,536a,530a,533a,534a", 
                                             "320a,300a,311a,327a,336a,337a");
     List<string> ssPrimf = tt.ToList(aPrimf, ",", true, true );
@@ -951,7 +951,7 @@ namespace EvvoRix
     }
     if (mf.RUSMARC)
     { string prev = s; s = "";
-      List<MarcTag> tags = Rec.GetTags("013");
+      List<MarcTag> tags = Rec.GetTags("015");
       foreach (MarcTag t in tags)
       { bool f_print = false;
         Pr = t.GetSubTag('a');
@@ -973,7 +973,7 @@ namespace EvvoRix
     }
     if (mf.RUSMARC)
     { string prev = s; s = "";
-      List<MarcTag> tags = Rec.GetTags("013");
+      List<MarcTag> tags = Rec.GetTags("016");
       foreach (MarcTag t in tags)
       { bool f_print = false;
         Pr = t.GetSubTag('a');

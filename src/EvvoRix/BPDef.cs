@@ -43,6 +43,8 @@ namespace EvvoRix
 			IDP=0;
 			STATUS=0;
 			SHORTNAME="";
+			BRANCH_ID=0;
+			m_docId=0;
 			aIds = new List<int>();
 		}
 

@@ -178,7 +178,7 @@ namespace EvvoRix
 				{
 					QItem itm = qr[j];
 					if (j > 0) sr.Append(",");
-					sr.AppendFormat("\"{0}\":\"{1}\"", "c" + j, itm.ToString().Replace("\\", "\\\\").Replace("\"", "\\\""));
+					sr.AppendFormat("\"{0}\":\"{1}\"", "c" + j, itm.ToString().Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\r", "").Replace("\n", ""));
 				}
 				sb.Append("{" + sr.ToString() + "}");
 			}

@@ -182,7 +182,7 @@ namespace EvvoRix
             if (index < 0 || index >= Count) return null;
 
             object obj = this[index].Val;
-            if (obj.GetType().Name == "DBNull") 
+            if (obj == null || obj.GetType().Name == "DBNull") 
                 return null;
             return obj;
         }
@@ -240,6 +240,8 @@ namespace EvvoRix
                 return tt.ParseDate(this[index].Val.ToString());
             if (this[index].Type == "Double")
                 return DateTime.FromOADate((double)this[index].Val);
+            if (this[index].Type == "DateTime")
+                return (DateTime)obj;
             return DateTime.MinValue;
         }
 
@@ -385,8 +387,9 @@ namespace EvvoRix
                 
                 if (fi.FieldType.Name == "DateTime")
                 {
-                    val = DateTime.FromOADate((double)val);
-                    fi.SetValue(obj, val);
+                    if (val is double) val = DateTime.FromOADate((double)val);
+                    else if (val is string) val = tt.ParseDate((string)val);
+                    if (val is DateTime) fi.SetValue(obj, val);
                 }
                 else if(fi.FieldType.Name == "Boolean")
                 {
@@ -467,11 +470,12 @@ namespace EvvoRix
 
             if (id == 0)
             {
-                id = GetInt("SELECT MAX({0}) FROM {1}", idCol, Table) + 1;
+                // the next id is taken in the same statement, under a lock, so that two callers can't take the same one
+                List<QItem> list = this.FindAll(x => x.ToKey() != idCol);
+                List<string> keys = list.ConvertAll(x => x.ToKey());
+                List<string> vals = list.ConvertAll(x => x.ToVal());
+                id = GetInt("INSERT INTO {1}({0}, {2}) OUTPUT inserted.{0} SELECT isnull(MAX({0}), 0) + 1, {3} FROM {1} WITH (UPDLOCK, HOLDLOCK)", idCol, Table, tt.ToStr(keys, ", "), tt.ToStr(vals, ", "));
                 Set(idCol, id);
-                List<string> keys = this.ConvertAll(x => x.ToKey());
-                List<string> vals = this.ConvertAll(x => x.ToVal());
-                db.conn.Exec(String.Format("INSERT INTO {0}({1}) VALUES({2})", Table, tt.ToStr(keys, ", "), tt.ToStr(vals, ", ")));
                 return id;
             }
 
@@ -490,7 +494,7 @@ namespace EvvoRix
             List<string> list = new List<string>();
             foreach (QItem item in this)
             {
-                list.Add(string.Format("\"{0}\":\"{1}\"", item.Key, item.ToString().Replace("\\", "\\\\").Replace("\"", "\\\"")));
+                list.Add(string.Format("\"{0}\":\"{1}\"", item.Key, item.ToString().Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\r", "").Replace("\n", "")));
             }
             return "{" + tt.ToStr(list, ", ") + "}";
         }
@@ -618,7 +622,7 @@ namespace EvvoRix
             StringBuilder sb = new StringBuilder();
             foreach (QItem item in this)
             {
-                sb.AppendFormat("<td>{0}</td>", item.ToString());
+                sb.AppendFormat("<td>{0}</td>", System.Net.WebUtility.HtmlEncode(item.ToString()));
             }
             return String.Format("<tr>{0}</tr>", sb.ToString());
         }

@@ -30,7 +30,7 @@ namespace EvvoRix
 
         public string PinCode { get { return AsString("PINCODE"); } set { Set("PINCODE", value); } }
 
-        public ReaderCode Code { get; set; }
+        public ReaderCode Code { get; set; } = new ReaderCode();
 
         public List<int> IdpList { get; set; }
         public List<int> IdsList { get; set; }
@@ -101,6 +101,7 @@ namespace EvvoRix
         public void ResetDebt()
         {
             debtCount = null;
+            debtor = null;
         }
         public int HandCount
         {

@@ -34,14 +34,14 @@ namespace EvvoRix
     public bool IsNull()
     {
       if(IsEmpty()) return true;
-      if (Val.GetType().Name == "DBNull") return true;
+      if (Val == null || Val.GetType().Name == "DBNull") return true;
       return false;
     }
     public override string ToString()
     {
-      if (Val.GetType().Name == "DBNull") return "";
+      if (Val == null || Val.GetType().Name == "DBNull") return "";
       string tp = SmartType();
-      if (tp == "Double") return tt.ToStrDate((double)Val);
+      if (tp == "Double") return tt.ToStr((double)Val, false, true);
       if (tp == "Date") return tt.ToStrDate((double)Val);
       if (tp == "Money") return tt.ToStr((double)Val,true,true);
       if (tp == "RusMoney") return tt.ToRusPrice((double)Val);
@@ -130,7 +130,7 @@ namespace EvvoRix
         string key = Key.ToUpper();
         if(key.IndexOf("DATE") >= 0) { Type = "Double"; Val = tt.ParseDate(Val.ToString()).ToOADate(); }
         else if(key.IndexOf("PRICE") >= 0 || key.IndexOf("COST") >= 0) { Type = "Double"; Val = tt.ToDouble((string)Val); }
-        else if(tt.Starts(key,"INT") && key.Length > 3 && char.IsDigit(key[3])) Val = tt.ToInt(Val.ToString());
+        else if(tt.Starts(key,"INT") && key.Length > 3 && char.IsDigit(key[3])) { Type = "Int32"; Val = tt.ToInt(Val.ToString()); }
       }
     }
     public string ToVal()
@@ -377,7 +377,7 @@ namespace EvvoRix
           if(this[i].bind == qbind.be) { 
             depth--;
             if(depth != 0) continue;
-            if(i < 4) return null;  // нет даже места для одного условия
+            if(i < 2) return null;  // нет даже места для одного условия
             if(i + 1 == Count) return new QQuery(GetRange(1,Count - 2)).Split();
             if(i + 2 >= Count) return null; // После ) нет ни слова
             if(!this[i+1].bBind) return null; // необходимо связывание скобок и условий

@@ -21,6 +21,8 @@ namespace SqlServerStandIn
 		// declare @v as int update T set @v=C=C+1 WHERE ... select @v AS X
 		static readonly Regex Counter = new Regex(
 			@"^declare\s+@(\w+)\s+as\s+int\s+update\s+(\w+)\s+set\s+@\1\s*=\s*(\w+)\s*=\s*(.+?)\s+(where\s.+?)\s+select\s+@\1\s+as\s+(\w+)$", I);
+		// INSERT INTO T(...) OUTPUT inserted.C SELECT ...
+		static readonly Regex Output = new Regex(@"^(INSERT\s+INTO\s+\w+\s*\([^)]*\))\s+OUTPUT\s+inserted\.(\w+)\s+(.+)$", I);
 		static readonly Regex Top = new Regex(@"^SELECT\s+TOP\s+(\d+)\s+", I);
 
 		/// <summary>T-SQL batch to the SQLite statements that do the same</summary>
@@ -37,6 +39,7 @@ namespace SqlServerStandIn
 				c = Regex.Replace(c, @"\bsys\.columns\b", SysColumns, I);
 				c = Regex.Replace(c, @"\bINT\s+IDENTITY\s*\(\s*1\s*,\s*1\s*\)(\s+NOT\s+NULL)?\s+PRIMARY\s+KEY\b", "INTEGER PRIMARY KEY AUTOINCREMENT", I);
 				c = Regex.Replace(c, @"\(\s*MAX\s*\)", "", I);
+				c = Regex.Replace(c, @"\bWITH\s*\(\s*UPDLOCK\s*,\s*HOLDLOCK\s*\)", "", I);
 				// two statements with no ';' between them: INSERT ... SELECT ... DELETE FROM ...
 				c = Regex.Replace(c, @"(?<=\S)\s+(?=DELETE\s+FROM\s)", ";", I);
 				return c.Replace(';', Split);
@@ -45,6 +48,7 @@ namespace SqlServerStandIn
 			foreach (string part in sql.Split(Split))
 			{
 				string stmt = Counter.Replace(part.Trim(), "UPDATE $2 SET $3=$4 $5 RETURNING $3 AS $6");
+				stmt = Output.Replace(stmt, "$1 $3 RETURNING $2");
 				Match top = Top.Match(stmt);
 				if (top.Success) stmt = "SELECT " + stmt.Substring(top.Length) + " LIMIT " + top.Groups[1].Value;
 				if (stmt.Length > 0) list.Add(stmt);

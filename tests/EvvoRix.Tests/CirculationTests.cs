@@ -134,7 +134,11 @@ namespace EvvoRix.Tests
 
 			var data = new ReaderData("R-100");
 			Assert.Equal(("Петров Петр", 5, true, 1, 2, true), (data.Name, data.Code.MaxHand, data.Debtor, data.DebtCount, data.HandCount, data.DenyOrder));
-			Assert.False(new ReaderData("NO-SUCH").IsOn());
+			conn.Exec("UPDATE BOOKSTATES SET RETDATE=RETDATE+30 WHERE RDR_ID=N'R-100'");
+			data.ResetDebt();
+			Assert.False(data.Debtor);
+			var none = new ReaderData("NO-SUCH");
+			Assert.Equal((false, false), (none.IsOn(), none.Debtor));
 			ReaderData.GetReaderName = id => "Имя " + id;
 			Assert.Equal("Имя R-101", new ReaderData("R-101").Name);
 			ReaderData.GetReaderName = null;

@@ -21,7 +21,7 @@ namespace EvvoRix.Tests
 		public void ScriptsScalarsListsAndRowsToObjects()
 		{
 			Assert.True(conn.ExecScript("CREATE TABLE T_LAYER (ID INT IDENTITY(1,1) NOT NULL PRIMARY KEY, NAME NVARCHAR(50) NULL, N INT NULL, D FLOAT NULL)\r\nGO\r\n"
-				+ "INSERT INTO T_LAYER (NAME, N, D) VALUES (N'Анна', 5, 46000.5)\nGO\nINSERT INTO T_LAYER (NAME, N) VALUES (N'O''Brien', 7)\nGO\n"));
+				+ "CREATE TABLE T_NEXT (ID INT NOT NULL PRIMARY KEY, NAME NVARCHAR(50) NULL)\nGO\nINSERT INTO T_LAYER (NAME, N, D) VALUES (N'Анна', 5, 46000.5)\nGO\nINSERT INTO T_LAYER (NAME, N) VALUES (N'O''Brien', 7)\nGO\n"));
 			Assert.Equal(new[] { 5, 7 }, conn.GetIntList("SELECT N FROM T_LAYER ORDER BY N"));
 			Assert.Equal(new[] { "Анна", "O'Brien" }, conn.GetStringList("SELECT NAME FROM T_LAYER WHERE NAME IN (" + tt.ToSql("Анна", true, true) + ", " + tt.ToSql("O'Brien") + ") ORDER BY ID"));
 			Assert.Equal(12, conn.GetInt("SELECT SUM(N) FROM T_LAYER"));
@@ -43,6 +43,13 @@ namespace EvvoRix.Tests
 			Assert.False(conn.IsTableExists("NO_SUCH"));
 			Assert.True(conn.IsColumnExists("T_LAYER", "NAME"));
 			Assert.False(conn.IsColumnExists("T_LAYER", "NOPE"));
+
+			QRow added = QRow.Load("SELECT NAME, D FROM T_LAYER WHERE ID={0}", conn.Insert(db.BuildInsertQuery("T_LAYER", new Members { N = 9, D = 2.5 })));
+			Assert.Equal((true, 2.5), (added.IsNull("NAME"), added.AsDouble("D")));
+			var next = new QRow("T_NEXT");
+			next.Add("NAME", "a");
+			Assert.Equal((1, 2), (next.SaveWithID2(), new QRow("T_NEXT") { { "ID", 0 }, { "NAME", "b" } }.SaveWithID2()));
+			Assert.Equal(new[] { "a", "b" }, conn.GetStringList("SELECT NAME FROM T_NEXT ORDER BY ID"));
 		}
 
 		[Fact]
@@ -58,6 +65,6 @@ namespace EvvoRix.Tests
 		}
 
 		public class Props { public string NAME { get; set; } public int N { get; set; } public DateTime D { get; set; } }
-		public class Members { public string NAME; public int N; }
+		public class Members { public string NAME; public int N; public double D; }
 	}
 }

@@ -72,6 +72,7 @@ namespace EvvoRix.Tests
 			Assert.Equal(0, DocDef.OrderTest(docId, pointHall, reader));
 			Assert.Equal(-1, DocDef.OrderTest(docId, pointHall, stranger));
 			Assert.Equal(-1, DocDef.OrderTest(docId, pointHall + 100, reader));
+			Assert.Equal(-1, DocDef.OrderTest(docId + 1000, pointHall, reader));
 			Assert.Equal(-5, DocDef.OrderTest(docId, pointHall, limited));
 			Assert.Equal(-6, DocDef.OrderTest(docId, pointHall, debtor));
 

@@ -32,6 +32,8 @@ namespace EvvoRix.Tests
 			Assert.Equal(("готово", 0, -1, "Unknown error"), (rows[0].AsString("RPARAM"), rows[0].AsInt("RETCODE"), rows[1].AsInt("RETCODE"), rows[1].AsString("MSG")));
 			Assert.False(rows[0].IsNull("FDATE"));
 			Assert.True(QRow.IsEmpty("SELECT ID FROM LONGTIMEPROC WHERE ID={0}", task.AsInt("ID")));
+			LTProc.BuildIdxAll(5);
+			Assert.Equal(5, QRow.GetInt("SELECT DOC_ID FROM LONGTIMEPROC WHERE OPCODE={0}", (int)LTP.BuildIdxAll));
 		}
 
 		[Fact]
@@ -90,9 +92,18 @@ namespace EvvoRix.Tests
 			var pair = new QData();
 			pair.Append("K", "a\"b").Add("N", 1);
 			Assert.Equal("[{\"K\":\"a\\\"b\",\"N\":\"1\"}]", pair.ToJsonArray());
-			Assert.Equal("<thead><tr><th>K</th><th>N</th></tr></thead><tbody><tr><td>a\"b</td><td>1</td></tr></tbody>", pair.ToHtmlTable());
+			Assert.Equal("<thead><tr><th>K</th><th>N</th></tr></thead><tbody><tr><td>a&quot;b</td><td>1</td></tr></tbody>", pair.ToHtmlTable());
 			Assert.Equal("{\"K\":\"a\\\"b\", \"N\":\"1\"}", pair[0].ToJavaScriptObject());
 			Assert.Equal("K=N'a\"b', N=1", pair[0].ToUpdateClause());
+			pair[0].Append("L", "x\r\ny").Append("E", null).Append("W", 1.5);
+			Assert.Equal("{\"K\":\"a\\\"b\", \"N\":\"1\", \"L\":\"xy\", \"E\":\"\", \"W\":\"1.5\"}", pair[0].ToJavaScriptObject());
+			Assert.Contains("\"c2\":\"xy\"", pair.ToJavaScriptArrayN());
+			Assert.True(pair[0].Append("T", new System.DateTime(2026, 1, 2)).IsNull("E"));
+			Assert.Equal(("", "02.01.2026"), (pair[0].AsString("E"), pair[0].AsDate("T")));
+
+			var inv = new InvDef();
+			QRow.LoadFromString("SHELF=A-1;REGDATE=05.06.2026", ";").ToMembers(inv);
+			Assert.Equal(("A-1", new System.DateTime(2026, 6, 5)), (inv.SHELF, inv.REGDATE));
 
 			QRow parsed = QRow.LoadFromString("A=1;d_B=05.06.2026;C= x ", ";").Norm();
 			Assert.Equal(("1", "05.06.2026", " x"), (parsed["A"], parsed.AsDate("B"), parsed["C"]));

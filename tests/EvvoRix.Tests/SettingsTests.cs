@@ -23,11 +23,11 @@ namespace EvvoRix.Tests
 		public void IniFilesSectionsAndTypedValues()
 		{
 			File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "ini", "SettingsTest.ini"),
-				"[Zeta]\r\nCount = 12\r\nOn=yes\r\nOff=0\r\nWhen=05.03.2026\r\nEmpty=\r\n; comment=1\r\n[Alpha]\r\nName=x\r\n");
+				"[Zeta]\r\nCount = 12\r\nOn=yes\r\nOff=0\r\nWhen=05.03.2026\r\nEmpty=\r\n; comment=1\r\n[Alpha]\r\nName=x\r\nName=y\r\n");
 			var ini = new IniFiles();
 			Assert.Equal(new[] { "Alpha", "Zeta" }, ini.GetSectionList("SettingsTest.ini"));
 			Assert.Equal(12, ini.GetInt("SettingsTest", "Zeta", "Count"));
-			Assert.Equal(-1, ini.GetInt("SettingsTest", "Alpha", "Name"));
+			Assert.Equal(("y", -1), (ini.GetString("SettingsTest", "Alpha", "Name", ""), ini.GetInt("SettingsTest", "Alpha", "Name")));
 			Assert.True(ini.GetBool("SettingsTest", "Zeta", "On"));
 			Assert.False(ini.GetBool("SettingsTest", "Zeta", "Off", true));
 			Assert.True(ini.GetBool("SettingsTest", "Zeta", "Empty", true));

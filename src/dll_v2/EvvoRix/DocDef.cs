@@ -30,7 +30,7 @@ namespace EvvoRix
         public DocDef(int docId)
         {
             var rec = MarcRecord.Load(docId);
-            if (rec.IsEmpty()) return;   // документ не найден
+            if (rec.IsEmpty()) { Clear(); return; }   // документ не найден
             Load(rec);
 
         }
@@ -41,7 +41,7 @@ namespace EvvoRix
         /// <returns>true-пустая</returns>
         public bool IsEmpty()
         {
-            return Rec == null;
+            return Rec == null || Rec.DocId == 0;
         }
 
         /// <summary>

@@ -37,7 +37,7 @@ namespace EvvoRix
         /// </summary>
         public static void BuildIdxAll(int docId)
         {
-            SetLTP(LTP.BuildIdxAll);
+            SetLTP(LTP.BuildIdxAll, docId);
         }
 
         /// <summary>

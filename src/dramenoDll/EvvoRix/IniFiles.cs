@@ -127,7 +127,7 @@ namespace EvvoRix
 					else if (line.Length>0 && char.IsLetterOrDigit(line[0])) {			// читаем параметры секции
 						string param, value;
 						tt.Div(line, out param, out value, "=");
-						if (!tt.IsEmpty(value)) dSection.Add(param, value);				// заносим параметр в текущую секцию
+						if (!tt.IsEmpty(value)) dSection[param] = value;				// заносим параметр в текущую секцию
 					}
 				}
 				return dFile;

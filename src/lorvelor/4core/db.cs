@@ -228,12 +228,18 @@ namespace EvvoRix
             var result = new List<int>();
             var rd = rs(query);
             if(rd == null) return result;
-            while(rd.Read())
+            try
                 {
-                if(!rd.IsDBNull(0))
-                    result.Add((int)rd[0]);
+                while(rd.Read())
+                    {
+                    if(!rd.IsDBNull(0))
+                        result.Add((int)rd[0]);
+                    }
                 }
-            rd.Close();
+            finally
+                {
+                rd.Close();
+                }
             return result;
             }
 
@@ -242,12 +248,18 @@ namespace EvvoRix
             var result = new List<string>();
             var rd = rs(query);
             if(rd == null) return result;
-            while(rd.Read())
+            try
                 {
-                if(!rd.IsDBNull(0))
-                    result.Add((string)rd[0]);
+                while(rd.Read())
+                    {
+                    if(!rd.IsDBNull(0))
+                        result.Add((string)rd[0]);
+                    }
                 }
-            rd.Close();
+            finally
+                {
+                rd.Close();
+                }
             return result;
             }
 
@@ -349,7 +361,7 @@ namespace EvvoRix
                 }
             for(int i = 0; i < rd.FieldCount; i++)
                 {
-                d.Add(rd.GetName(i), rd[i]);
+                d.TryAdd(rd.GetName(i), rd[i]);
                 }
             rd.Close();
             return d;
@@ -372,8 +384,8 @@ namespace EvvoRix
 
                 if(prop.PropertyType.Name == "DateTime")
                     {
-                    val = DateTime.FromOADate((double)val);
-                    prop.SetValue(obj, val, null);
+                    if(val is double) val = DateTime.FromOADate((double)val);
+                    if(val is DateTime) prop.SetValue(obj, val, null);
                     continue;
                     }
 
@@ -413,8 +425,8 @@ namespace EvvoRix
 
                 if(field.FieldType.Name == "DateTime")
                     {
-                    val = DateTime.FromOADate((double)val);
-                    field.SetValue(obj, val);
+                    if(val is double) val = DateTime.FromOADate((double)val);
+                    if(val is DateTime) field.SetValue(obj, val);
                     continue;
                     }
 
@@ -459,13 +471,17 @@ namespace EvvoRix
                 switch(finfo.FieldType.Name)
                     {
                     case "String":
-                        vtxt = finfo.GetValue(obj).ToString();
+                        vtxt = (string)finfo.GetValue(obj);
                         if(String.IsNullOrEmpty(vtxt)) vtxt = "null";
                         else
                             vtxt = tt.ToSql(vtxt, true, true);
                         break;
                     case "Int32":
                         vtxt = finfo.GetValue(obj).ToString();
+                        break;
+                    case "Double":
+                    case "Boolean":
+                        vtxt = tt.ToSql(finfo.GetValue(obj));
                         break;
                     case "DateTime":
                         var dt = (DateTime)finfo.GetValue(obj);
@@ -490,7 +506,7 @@ namespace EvvoRix
             foreach(string query in queries)
                 {
                 if(tt.IsEmpty(query)) continue;
-                var r = conn.Exec(query);
+                var r = Exec(query);
                 if(r < 0) return false;
                 }
             return true;

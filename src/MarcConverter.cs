@@ -190,9 +190,9 @@ namespace EvvoRix {
 
               RecTo.AddTag(mt);
               mtlInd2 = mt;
+              i.Remove("a");
+              i.Remove("t");
             }
-            i.Remove("a");
-            i.Remove("t");
           }
           // Travelling the code and subtag list of tag 200
           MarcTag mt200 = RecFrom.GetTag("245");
@@ -200,8 +200,8 @@ namespace EvvoRix {
           if (s200.Length >= 5 && !mt200.IsEmpty()) {
             int delta = s200[0] == '!' ? 1 : 0;
             s200 = s200.Substring(delta + 3);
-            s200.Replace("aa", ""); // so responcibility should be the same
-            for (int i = 0; i < s200.Length / 2; i += 2) {
+            s200 = s200.Replace("aa", ""); // so responcibility should be the same
+            for (int i = 0; i + 1 < s200.Length; i += 2) {
               string sAut = mt200.GetAndRemove(s200[i].ToString());
               if (!tt.IsEmpty(sAut) && mtlInd2 != null)
                 // Insert field content into first loc
@@ -283,7 +283,7 @@ namespace EvvoRix {
             TagParam = qConverter.FindRow("tag", "700").AsString("tdata");
             Rus2Us700(mr461.GetTag("700"), null);
             TagParam = qConverter.FindRow("tag", "701").AsString("tdata");
-            Rus2Us700(mr461.GetTag("701"), null);
+            Rus2Us701(mr461.GetTag("701"), null);
 
           } else if (tt.IsOn(mr461.GetSubTag("710a"))) {
             RecTo.SetSubTag("110a", mr461.GetSubTag("710a"));
@@ -346,7 +346,7 @@ namespace EvvoRix {
                 sAuth = sAuth.Replace("]", "");
               }
             }
-            if (tt.IsOn(sAuth) || !tt.IsOn(s1r)) {
+            if (tt.IsOn(sAuth) || tt.IsOn(s1r)) {
               MarcTag mt = new MarcTag("700");
               if (tt.IsOn(sAuth))
                 mt.Add("a", sAuth);

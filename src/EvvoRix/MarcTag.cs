@@ -11,7 +11,7 @@ namespace EvvoRix
 		private bool modify = false;
 		public string Code { get { return code; } set { code = value; } }
 		public string Val { get { return val; } set { val = value; } }
-		public string Item { get { return Code + Val; } set { if (value.Length > 0) { code = value.Substring(0, 1); if (value.Length > 1) val = value.Substring(1); } } }
+		public string Item { get { return Code + Val; } set { if (value.Length > 0) { code = value.Substring(0, 1); val = value.Substring(1); } } }
 		public MarcSubtag(string str)
 		{
 			code = " "; val = "";

@@ -1060,7 +1060,7 @@ namespace EvvoRix
                 return "Статья из журнала";
             if (x == "d")
                 return "Диссертация";
-            if ("cey".IndexOf(x) >= 0)
+            if (tt.IsOn(x) && "cey".IndexOf(x) >= 0)
                 return "Сост. часть";
             if (x == "p")
                 return "Патенты, ГОСТы";

@@ -25,6 +25,7 @@ namespace EvvoRix.Tests
 				"260  $aМосква$bЭксмо$c2026", "300  $a1300 с.$c21 см", "490  $aКлассика$v12", "020  $a978-5-04-000000-1$c500 р.", "090  $a84(2)1$xТ52"));
 			Assert.Equal("<b>Толстой, Лев (1828-1910).</b><br>   Война и мир : роман / Толстой, Лев; Л. Н. Толстой. - 2-е изд. - Москва : Эксмо, 2026. "
 				+ "- 1300 с. ; 21 см. - (Классика ; 12). - ISBN 978-5-04-000000-1.", us.GetBiblioFull());
+			Assert.Equal("   Журнал. - ISSN 1234-5678.", new MarcRecord(Offline.Rec("24510$aЖурнал", "022  $a1234-5678")).GetBiblio(true));
 			Assert.Equal(("84(2)1", "84(2)1 - Т52", "Статья (мон.)"), (us.GetShelfCode(), us.GetCodes(), new MarcRecord { BibLevel = "a" }.GetDocTypeName()));
 
 			Offline.Use("rusmarc");
@@ -53,7 +54,7 @@ namespace EvvoRix.Tests
 
 			var article = new MarcRecord(Offline.Rec("2001 $aО романе$fИ. И. Иванов", "700 1$aИванов$bИ. И.",
 				"463  $12001 $aВопросы литературы$v№ 5$1210  $d2020", "901  $ta"));
-			Assert.Equal("Иванов И. И.   О романе / И. И. Иванов; И. И. Иванов<br>// Вопросы литературы. - 2020. - № 5.", article.GetBiblio(true));
+			Assert.Equal("Иванов И. И.   О романе / И. И. Иванов; И. И. Иванов// Вопросы литературы. - 2020. - № 5.", article.GetBiblio(true));
 
 			var collection = new MarcRecord(Offline.Rec("2001 $aПовести$fА. Пушкин", "700 1$aПушкин$bА. С.",
 				"423  $12001 $aРассказы$fН. Гоголь$1700 1$aГоголь$bН. В.", "901  $tm"));

@@ -31,6 +31,10 @@ namespace EvvoRix.Tests
 			Assert.Equal(" 0:aRU bDE gPSBO |  1:aRU bDE gPSBO", Field(ru, "801"));
 			Assert.StartsWith("a20260101d2026", Field(ru, "100").Substring(3));
 			Assert.Empty(ru.GetTags("008 245 260 300 020 653 041"));
+			MarcRecord works = new MarcConverter().DoConvert(new MarcRecord(Offline.Rec("24510$aПовести$bсборник$cА. Пушкин$nЧ. 1",
+				"7001 $aГоголь, Н. В.$tРассказы", "7001 $aИванов, И. И.")), true);
+			Assert.Equal(("1 :aПовести", " 1:aИванов bИ. И."), (Field(works, "200"), Field(works, "701")));
+			Assert.Equal(" 0:12001  aРассказы eсборник fА. Пушкин hЧ. 1 1700 1 aГоголь bН. В.", Field(works, "423"));
 
 			Offline.Use("rusmarc");
 			Assert.Equal(usBiblio.Replace("Толстой, Лев", "Толстой Лев"), new Biblio(ru).GetBiblioLight());
@@ -82,6 +86,9 @@ namespace EvvoRix.Tests
 			var usVol = new MarcRecord(Offline.Rec("1001 $aТолстой, Лев", "7001 $aИванов, И. И.", "24510$aДетство", "773  $tСобрание сочинений", "901  $tn"));
 			ru = new MarcConverter().DoConvert(usVol, true);
 			Assert.Equal(("Иванов", ""), (ru.LinkTagToRec("461").GetSubTag("701a"), Field(ru, "700 701")));
+			Offline.Use("rusmarc");
+			MarcRecord back = new MarcConverter().DoConvert(ru, false);
+			Assert.Equal(("1 :aТолстой Лев", "1 :aИванов И. И."), (Field(back, "100"), Field(back, "700")));
 		}
 	}
 }

@@ -646,8 +646,8 @@ namespace EvvoRix
 
     string title = GetHeading();
     if (string.IsNullOrEmpty(title)) return title;
-    if ( aAuth.Count > 3
-      || aAuth.Count == 0 && string.IsNullOrEmpty(firstAuth)
+    if ( ( aAuth.Count > 3
+      || aAuth.Count == 0 && string.IsNullOrEmpty(firstAuth) )
       && bold ) 
 	   title = bh + title + bt;
     string s;
@@ -795,7 +795,7 @@ namespace EvvoRix
     // ISSN
     Pr = "";
     if (mf.MARC21)
-    { List<MarcTag> tags = Rec.GetTags("010");
+    { List<MarcTag> tags = Rec.GetTags("022");
       foreach (MarcTag t in tags)
       { List<string> y_l = t.GetSubTags("y");
         if (y_l.Count > 0)
@@ -929,7 +929,7 @@ namespace EvvoRix
     }
     if (mf.MARC21)
     { string prev = s; s = "";
-      List<MarcTag> tags = Rec.GetTags("013");
+      List<MarcTag> tags = Rec.GetTags("024");
       foreach (MarcTag t in tags)
       { if (t.Ind1 == "0")
         { bool f_print = false;
@@ -1165,7 +1165,7 @@ namespace EvvoRix
           s1 = tt.Append(s1, mt.GetSubTag( mf.URT("f", "g") ), Biblio.s_colon);
           f = true;
         }
-        foreach (string ss in mt.GetSubTags("f"))
+        foreach (string ss in mt.GetSubTags(mf.URT("", "f")))
         { s1 += Biblio.s_colon;
           s1 += ss;
           f = true;
@@ -1361,7 +1361,7 @@ namespace EvvoRix
   { this.full = full;
     string s = tt.CT(OblZaglAndSvedObOtv(), sp3, "");
     if (tt.IsEmpty(s)) return s;
-    s += tt.CT(OblIdentifDocument(), "<br>", "");
+    s += tt.CT(OblIdentifDocument(), br, "");
     s += tt.CT(OblIzdanie(), Biblio.msep);
     s += tt.CT(OblPrim(), Biblio.msep);
     s += tt.CT(OblFizKharact(), Biblio.msep);

@@ -1,5 +1,3 @@
-using tt = EvvoRix.tt;
-
 namespace EvvoRix
 {
     /// <summary>

@@ -3,9 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Reflection;
-using db = EvvoRix.db;
-using tt = EvvoRix.tt;
-using QRow = EvvoRix.QRow;
 
 namespace EvvoRix
 {

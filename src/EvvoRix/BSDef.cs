@@ -129,7 +129,7 @@ namespace EvvoRix
 				|| tt.IsEmpty(RDR_ID)
 				|| IDP == 0
 				|| DOC_ID == 0
-				|| (int)STATE == 0
+				|| STATE == BS.NOTHING
 				|| tt.IsEmpty(CHSDATE)) return false;
 
 			string fields = "";

@@ -12,6 +12,6 @@ namespace EvvoRix
         /// <summary>
         /// True, если пункт выдачи является читальным залом
         /// </summary>
-        public bool bReadingRoom { get { return Status == 1; } }
+        public bool bReadingRoom { get { return Status == BPDef.bpReadingRoom; } }
     }
 }

@@ -408,7 +408,7 @@ namespace EvvoRix
 			if (tt.IsOn(colList)) { col = new List<string>(col.Join(colList.ToList(",", true, true), c => c, cc => cc, (c, cc) => c)); }
 			if (col.Count == 0) { col.Add("top 0 *"); }
 			QData qd = QData.Load("SELECT {0} FROM {1}", col.ToStr(", "), table);
-			StringBuilder sb = new StringBuilder().AppendFormat("-- Скрипт для заполнения таблицы {0}<br />", table); ;
+			StringBuilder sb = new StringBuilder().AppendFormat("-- Скрипт для заполнения таблицы {0}<br />", table);
 			foreach (QRow qrow in qd)
 			{
 				sb.AppendFormat("{0}<br />", qrow.GetInsertQuery(table));

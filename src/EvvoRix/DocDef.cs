@@ -167,7 +167,7 @@ namespace EvvoRix
                 {
                     if (siglaDef.ReadyToOrder ||
                         (siglaDef.LastItem && (IsItemHandedOnReadingRoom(Rec.DocId, sigId) || 
-                                               (siglaDef.LastItem && bp.STATUS == 1))))
+                                               (siglaDef.LastItem && bp.STATUS == BPDef.bpReadingRoom))))
                     {
                         ids = siglaDef.IDS;
                         if (Par.BPARAM("StraightwayToStorage") && siglaDef.STORAGE)
@@ -438,7 +438,5 @@ namespace EvvoRix
         public MarcRecord Rec { get; set; }					// запись документа
         public List<BPDef> aBP { get; set; }				// таблица книговыдачи
         public List<SiglaDef> aSigla { get; set; }		// таблица аббревиатур и состояний
-
-        static Comparison<int> az;
     }
 }

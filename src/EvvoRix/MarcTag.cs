@@ -153,7 +153,7 @@ namespace EvvoRix
 			return str;
 		}
 
-		// добавление пары код + значение0
+		// добавление пары код + значение
 		public void Add(string scode, string sval, bool bIgnoreEmpty = false) 
 		{
 			if (bIgnoreEmpty && tt.IsOff(sval)) { return; }
@@ -199,7 +199,7 @@ namespace EvvoRix
 		public string GetAndRemove(string scode) 
 		{
 			for (int i = 0; i < this.Count; i++) {
-				if (this[i].Code == scode) { string s7 = this[i].Val; RemoveAt(i); modify = true; return s7; }
+				if (this[i].Code == scode) { string val = this[i].Val; RemoveAt(i); modify = true; return val; }
 			}
 			return null;
 		}

@@ -205,7 +205,6 @@ namespace EvvoRix
             object obj = AsObject(index);
             if (obj == null) return false;
 
-            Type type = obj.GetType();
             string s;
             if (this[index].Type == "Boolean")
             {

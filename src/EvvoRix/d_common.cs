@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using EvvoRix;
 using System.Text;
 using System.Globalization;
 
@@ -231,7 +230,7 @@ namespace EvvoRix
     }
 
     public bool bBind {
-      get { return (int)bind >= (int)qbind.and; }
+      get { return bind >= qbind.and; }
     }
 
     public bool bCond {

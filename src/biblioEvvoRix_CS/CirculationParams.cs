@@ -19,8 +19,8 @@ namespace EvvoRix
         {
             this.uid = uid;
             idp = tt.ToInt(tt.GetProp("Circulation.IDP", "0", uid), 0);
-            RetBookParam = tt.ToInt(tt.GetProp("Circulation.RetBookParam", "30", uid), 0); ;
-            ProlongBookParam = tt.ToInt(tt.GetProp("Circulation.ProlongBookParam", "30", uid), 0); ;
+            RetBookParam = tt.ToInt(tt.GetProp("Circulation.RetBookParam", "30", uid), 0);
+            ProlongBookParam = tt.ToInt(tt.GetProp("Circulation.ProlongBookParam", "30", uid), 0);
         }
 
         /// <summary>

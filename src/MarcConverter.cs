@@ -367,13 +367,13 @@ namespace EvvoRix {
         // Из UNIMARC
         List<MarcRecord> l4 = LoadFrom4XX("463");
 
-        MarcRecord zw = null;
+        MarcRecord rec461 = null;
         string sTitle = "";
         string sLinkId = "";
         if (l4XX.Count > 0) {
-          zw = l4XX[0];
-          sTitle = zw.GetSubTag("200a");
-          sLinkId = zw.GetSubTag("0010");
+          rec461 = l4XX[0];
+          sTitle = rec461.GetSubTag("200a");
+          sLinkId = rec461.GetSubTag("0010");
         }
         for (int i = 0; i < l4.Count; i++) {
           MarcRecord rr = l4[i];
@@ -711,16 +711,16 @@ namespace EvvoRix {
       if (!tt.IsEmpty(sName)) {
         sSurName = sSurName + ' ' + sName;
       }
-      MarcTag mt73 = new MarcTag("700");
-      mt73.Add("a", sSurName);
+      MarcTag mt700 = new MarcTag("700");
+      mt700.Add("a", sSurName);
       // extended for 702
       if (mt.Code == "702") {
         string role = mt.GetSubTag('2');
         if (!tt.IsEmpty(role))
-          mt73.Add('e', role);
+          mt700.Add('e', role);
       }
       TagParam = TagParam.Substring(1);
-      TransferTag(mt, mt73, false, recTo);
+      TransferTag(mt, mt700, false, recTo);
     }
     public void Rus2Us702(MarcTag mt) {
       Rus2Us701(mt);
@@ -752,8 +752,8 @@ namespace EvvoRix {
       string sAut1 = "";
       string sAut2 = "";
       tt.Div(sAut, out sAut1, out sAut2, " ");
-      MarcTag mt702 = new MarcTag("700");
-      mt702.Add('a', sAut1);
+      MarcTag mt700 = new MarcTag("700");
+      mt700.Add('a', sAut1);
       string sCountry = mt.GetSubTag('q');
       if (!tt.IsEmpty(sAut2)) {
         char c = 'g';
@@ -762,12 +762,12 @@ namespace EvvoRix {
           c = 'b'; // Так не было до 2015
         }
         if (tt.IsEmpty(sCountry) || c == 'b') {
-          mt702.Add(c, sAut2);
+          mt700.Add(c, sAut2);
         }
       }
       if (tt.IsOn(TagParam)) {
         TagParam = TagParam.Substring(1);
-        TransferTag(mt, mt702, false, recTo);
+        TransferTag(mt, mt700, false, recTo);
       }
     }
     public void Us2Rus700(MarcTag mt, MarcRecord recTo = null) {
@@ -1082,10 +1082,10 @@ namespace EvvoRix {
     }
     public void Rus2Us205(MarcTag mt) {
       // Объединение $$b $$d $$f $$g в единое поле
-      MarcTag mt207 = MergeSubtags(mt, "250b", "bdfg");
-      if (mt207.IsNull()) return; // Если мы не определили тег-назначение
+      MarcTag mt250 = MergeSubtags(mt, "250b", "bdfg");
+      if (mt250.IsNull()) return; // Если мы не определили тег-назначение
       TagParam = "250aa";
-      TransferTag(mt, mt207);
+      TransferTag(mt, mt250);
     }
     private MarcTag MergeSubtags(MarcTag mt, string sTo, string sList, string sep = "; ") {
       MarcTag mtRes = new MarcTag("");
@@ -1145,15 +1145,15 @@ namespace EvvoRix {
       TransferTag(mt);
     }
     public void Rus2Us246(MarcTag mt) {
-      string s210a = mt.GetSubTag('a');
-      if (tt.IsEmpty(s210a)) return; // Нет основной информации
+      string sTitle = mt.GetSubTag('a');
+      if (tt.IsEmpty(sTitle)) return; // Нет основной информации
 
       // При переносе 246 индикаор во втором индикаторе преносится напрямую
       // тот же принцип распространим на 510 и др.
       if (TagParam.Length < 4) return; // Нет ошибочной схемы
 
       MarcTag mtTo = new MarcTag("246");
-      mtTo.Add('a', s210a);
+      mtTo.Add('a', sTitle);
       char cInd = TagParam[3];
       mtTo.Ind2 = cInd.ToString();
       RecTo.AddTag(mtTo);

@@ -50,7 +50,7 @@ namespace EvvoRix
                 return debtCount.Value;
             }
         }
-        static Converter<string, string> dl = x => x + "= {0}";
+        static Converter<string, string> toColumnCond = x => x + "= {0}";
         /// <summary>
         /// Кол-во книг на руках у читателя
         /// </summary>
@@ -107,7 +107,7 @@ namespace EvvoRix
             if (tt.IsOff(ReaderSearchColumns))
                 ReaderSearchColumns = "RDR_ID";
 
-            string colsCond = tt.ToStr(tt.ToList(ReaderSearchColumns, ",", true, true).ConvertAll(dl), " OR ");
+            string colsCond = tt.ToStr(tt.ToList(ReaderSearchColumns, ",", true, true).ConvertAll(toColumnCond), " OR ");
             string rdrCond = string.Format(colsCond, tt.ToSql(id, true, true));
 
             var rd = LoadByCond(rdrCond);

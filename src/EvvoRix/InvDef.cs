@@ -20,7 +20,7 @@ namespace EvvoRix
 		public string RFID;
 		public string SHELF;
 		public int CNT;		// количество книг данного инвентаря (по умолчанию=1)
-		public DateTime REGDATE; // rejestryacja 990$e ^dyyyymmdd или текущая, если не задана
+		public DateTime REGDATE; // регистрация 990$e ^dyyyymmdd или текущая, если не задана
 		public string INVMODE;  //(849$a) I - если есть 090$e, иначе U
 		public string CUSTOM1;
 		public string CUSTOM2;

@@ -7,23 +7,23 @@ namespace EvvoRix
     {
         public object Create(object parent, object configContext, XmlNode section)
         {
-            XmlNode x;
-            XmlNode x1;
+            XmlNode senior;
+            XmlNode junior;
             foreach (XmlNode node in section.ChildNodes)
             {
                 if (node.Name == "currency")
                 {
-                    x = node["senior"];
-                    x1 = node["junior"];
+                    senior = node["senior"];
+                    junior = node["junior"];
                     RusCurrency.Register(
                         node.Attributes["code"].InnerText,
                         node.Attributes["male"].InnerText == "1",
-                        x.Attributes["one"].InnerText,
-                        x.Attributes["two"].InnerText,
-                        x.Attributes["five"].InnerText,
-                        x1.Attributes["one"].InnerText,
-                        x1.Attributes["two"].InnerText,
-                        x1.Attributes["five"].InnerText
+                        senior.Attributes["one"].InnerText,
+                        senior.Attributes["two"].InnerText,
+                        senior.Attributes["five"].InnerText,
+                        junior.Attributes["one"].InnerText,
+                        junior.Attributes["two"].InnerText,
+                        junior.Attributes["five"].InnerText
                     );
                 }
             }

@@ -629,15 +629,15 @@ namespace EvvoRix
         
             List<string> list = new List<string>();
 
-            string ffff = MarcTag.GetSubTagCode(LinkedSubTag, true);
+            string linkedCode = MarcTag.GetSubTagCode(LinkedSubTag, true);
 
-            if (ffff.Length != 7)
+            if (linkedCode.Length != 7)
                 return list;
 
-            string h1 = tt.Left(ffff, 3);
-            string findtag = ffff.Substring(3);
+            string tag = tt.Left(linkedCode, 3);
+            string findtag = linkedCode.Substring(3);
 
-            List<MarcTag> mt = GetTags(h1);
+            List<MarcTag> mt = GetTags(tag);
 
             foreach (MarcTag mm in mt)
             {             
@@ -656,10 +656,10 @@ namespace EvvoRix
             if (!MarcTag.IsLinkSubTag(LinkedSubTag))
                 return list;
 
-            string h1 = LinkedSubTag.Substring(0, 3);
-            string h2 = LinkedSubTag.Substring(3, 3);
-            string h3 = LinkedSubTag.Substring(6, 1);
-            List<MarcTag> mt = GetTags(h1);
+            string tag = LinkedSubTag.Substring(0, 3);
+            string linkedTag = LinkedSubTag.Substring(3, 3);
+            string code = LinkedSubTag.Substring(6, 1);
+            List<MarcTag> mt = GetTags(tag);
             foreach (MarcTag mm in mt)
             {
                 bool ok = false;
@@ -667,9 +667,9 @@ namespace EvvoRix
                 {
                     if (v.Code == "1")
                     {
-                        ok = v.Val.StartsWith(h2);
+                        ok = v.Val.StartsWith(linkedTag);
                     }
-                    else if (ok && v.Code == h3)
+                    else if (ok && v.Code == code)
                     {
                         list.Add(v);
                     }

@@ -1137,8 +1137,8 @@ namespace EvvoRix
   { string s = "";
     string s1 = "";
     bool f = false;
-    string торг_марк = mf.URT("260","210");
-    List<MarcTag> lst = Rec.GetTags( торг_марк );
+    string publTag = mf.URT("260","210");
+    List<MarcTag> lst = Rec.GetTags( publTag );
     foreach (MarcTag mt in lst)
     { if (full)
       { foreach (string ss in mt.GetSubTags("a"))
@@ -1392,12 +1392,12 @@ namespace EvvoRix
     }
     else
     if (docType == "a")
-    { MarcRecord bb_trk = Rec.LinkTagToRec("463");
-      if (!bb_trk.IsEmpty())
-      { Biblio aux = new Biblio(bb_trk);
+    { MarcRecord rec463 = Rec.LinkTagToRec("463");
+      if (!rec463.IsEmpty())
+      { Biblio aux = new Biblio(rec463);
         string ss = aux.GetBiblioForIdentifDocument_a();
         s = tt.MT(s, ss, Biblio.msep);
-        bb_trk.GetSubTag("700a");
+        rec463.GetSubTag("700a");
       }
     }
     else
